@@ -25,3 +25,9 @@ public sealed record MessageDto(
 /// LastRead is a message id, the member's read position in the conversation.
 /// </summary>
 public sealed record MemberDto(long Id, string DisplayName, string Department, string Role, bool Online, long LastRead, string Status, string Username);
+
+/// <summary>
+/// One entry of the conversation list; Online and PeerStatus are set only for direct chats.
+/// </summary>
+public sealed record ConversationDto(long Id, string Type, string Title, string? PeerProfile, long? PeerId, bool? Online,
+    string? PeerStatus, string Role, int Unread, int MemberCount, MessageDto? LastMessage, string SortKey, int UnreadMentions);

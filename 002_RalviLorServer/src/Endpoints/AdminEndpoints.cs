@@ -18,7 +18,7 @@ public static class AdminEndpoints
         g.MapGet("/users", (Db db, Presence presence) =>
         {
             using var conn = db.Open();
-            return conn.Query<UserRow>(UserRow.Select + " ORDER BY active DESC, display_name").Select(u => u.ToDto(presence));
+            return conn.Query<UserRow>(UserRow.Select + " FROM users ORDER BY active DESC, display_name").Select(u => u.ToDto(presence));
         });
 
         g.MapPost("/users", async (CreateUserRequest req, Db db, Notifier notifier, HttpContext http) =>
@@ -54,7 +54,7 @@ public static class AdminEndpoints
                 return Results.BadRequest(new { error = "Você não pode desativar nem remover o próprio acesso de administrador." });
 
             using var conn = db.Open();
-            var atual = conn.QuerySingleOrDefault<UserRow>(UserRow.Select + " WHERE id = @id", new { id });
+            var atual = conn.QuerySingleOrDefault<UserRow>(UserRow.Select + " FROM users WHERE id = @id", new { id });
             if (atual == null) return Results.NotFound();
             var windows = string.IsNullOrWhiteSpace(req.WindowsAccount) ? null : req.WindowsAccount.Trim();
             if (windows != null)

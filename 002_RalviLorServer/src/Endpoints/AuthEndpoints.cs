@@ -14,6 +14,11 @@ public sealed record ForgotRequest(string Username, string Machine);
 public sealed record ResetRequest(string Username, string RequestCode,
     string MasterCode, string Password);
 public sealed record MasterCodeRequest(string Username, string RequestCode);
+public sealed record SetupRequest(string Username, string DisplayName, string Password, string CompanyName);
+public sealed record LoginRequest(string Username, string Password);
+public sealed record ProfileRequest(string DisplayName, string? StatusText);
+public sealed record PresenceRequest(string Presence);
+public sealed record ChangePasswordRequest(string Current, string Password);
 
 /// <summary>Sesiones vivas por conexion SignalR (telemetria).</summary>
 public sealed class Sessions

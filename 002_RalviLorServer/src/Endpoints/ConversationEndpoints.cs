@@ -363,7 +363,7 @@ public static class ConversationEndpoints
                     WHERE d.user_id = @me AND d.delivered_at IS NULL AND m.conversation_id = @id AND m.id <= @messageId
                     """, new { me, id, messageId = req.MessageId });
                 // Each acknowledged message notifies only its own sender.
-                foreach (var (messageId, conversationId, senderId) in store.Acknowledge(c, me, pending))
+                foreach (var (conversationId, messageId, senderId) in store.Acknowledge(c, me, pending))
                     await notifier.ToUsers([senderId], "delivered", new { messageId, conversationId });
 
                 return Results.Ok();

@@ -64,6 +64,5 @@ SELECT id, username, display_name AS DisplayName, department, status_text AS Sta
        role, can_broadcast AS CanBroadcast, active, security_stamp AS SecurityStamp, last_seen AS LastSeen,
        last_ip AS LastIp, last_machine AS LastMachine, last_windows_user AS LastWindowsUser, last_client AS LastClient,
        last_login_at AS LastLoginAt, presence, windows_account AS WindowsAccount
-FROM users
 """;
 }
