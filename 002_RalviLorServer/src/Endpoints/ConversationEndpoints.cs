@@ -480,10 +480,10 @@ public static class ConversationEndpoints
                 // A delete that removes nothing means the reaction was absent, so it is added. The
                 // same emoji twice therefore cancels itself.
                 var removed = c.Execute("DELETE FROM reactions WHERE message_id = @id AND user_id = @me AND emoji = @emoji",
-                    new { id, me = user.UserId(), req.Emoji });
+                    new { id, me = user.UserId(), emoji = req.Emoji });
                 if (removed == 0)
                     c.Execute("INSERT INTO reactions (message_id, user_id, emoji, created_at) VALUES (@id, @me, @emoji, @now)",
-                        new { id, me = user.UserId(), req.Emoji, now = Clock.Now() });
+                        new { id, me = user.UserId(), emoji = req.Emoji, now = Clock.Now() });
 
                 var updated = store.GetMessage(c, id);
                 await notifier.ToUsers(store.MemberIds(c, msg.ConversationId), "messageUpdated", updated);
