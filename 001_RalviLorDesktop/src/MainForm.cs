@@ -194,7 +194,7 @@ public sealed class MainForm : Form
             http.DefaultRequestHeaders.Add("X-RalviLor", "1");
             var info = JsonDocument.Parse(await http.GetStringAsync(_settings.ServerUrl + "/api/client/version")).RootElement;
             var latest = Version.TryParse(info.GetProperty("version").GetString(), out var v) ? v : null;
-            var available = info.TryGetProperty("available", out var av) && av.ValueKind == JsonValueKind.True;
+            var available = info.TryGetProperty("hasSetup", out var av) && av.ValueKind == JsonValueKind.True;
             var current = Version.TryParse(Application.ProductVersion.Split('+')[0], out var cv) ? cv : new Version(0, 0);
             if (latest is null || latest <= current || !available)
             {
@@ -216,14 +216,14 @@ public sealed class MainForm : Form
             var setup = Path.Combine(Path.GetTempPath(), $"RalviLor-Setup-{latest.ToString(3)}.exe");
             using (var dl = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
             {
-                await using var stream = await dl.GetStreamAsync(_settings.ServerUrl + "/api/client/setup");
-                await using var file = File.Create(setup);
+                using var stream = await dl.GetStreamAsync(_settings.ServerUrl + "/api/client/setup");
+                using var file = File.Create(setup);
                 await stream.CopyToAsync(file);
             }
 
             // Integridade antes de executar: o SHA-256 do instalador tem que bater com o
             // digest publicado pelo servidor.
-            var expected = info.TryGetProperty("sha256", out var shaEl) ? shaEl.GetString() : null;
+            var expected = info.TryGetProperty("setupHash", out var shaEl) ? shaEl.GetString() : null;
             var problem = UpdateVerifier.Check(setup, expected);
             if (problem is not null)
             {

@@ -6,7 +6,7 @@ namespace RalviLor.Desktop;
 
 /// <summary>
 /// Diálogo para descobrir/trocar o endereço do servidor. Identifica um RalviLor servidor
-/// consultando <c>GET /api/info</c>. A descoberta automática em si é do <see cref="Discovery"/>.
+/// consultando <c>GET /api/setup/status</c>, que traz o nome da empresa. A descoberta automática em si é do <see cref="Discovery"/>.
 /// </summary>
 public sealed class ServerForm : Form
 {
@@ -82,14 +82,14 @@ public sealed class ServerForm : Form
         _status.Text = "Verificando o servidor…";
         try
         {
-            using var resp = await Http.GetAsync(url + "/api/info");
+            using var resp = await Http.GetAsync(url + "/api/setup/status");
             if (resp.IsSuccessStatusCode)
             {
                 string? name = null;
                 try
                 {
                     using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-                    if (doc.RootElement.TryGetProperty("instanceName", out var n))
+                    if (doc.RootElement.TryGetProperty("companyName", out var n))
                         name = n.GetString();
                 }
                 catch { /* resposta sem JSON válido — basta o endpoint responder 2xx */ }
