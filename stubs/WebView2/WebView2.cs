@@ -85,8 +85,10 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
 
         // Raised by the page in the real control; no page runs here.
+#pragma warning disable CS0067
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+#pragma warning restore CS0067
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
