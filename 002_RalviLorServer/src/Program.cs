@@ -40,7 +40,6 @@ builder.Services.AddSignalR();
 builder.Services.AddAuthentication("Cookies")
     .AddCookie("Cookies", o =>
     {
-        o.Cookie.Name = "RalviLor";
         o.Events.OnValidatePrincipal = AuthEndpoints.ValidatePrincipal;
         // A API responde 401/403; quem mostra a tela de login é a página.
         o.Events.OnRedirectToLogin = ctx => { ctx.Response.StatusCode = StatusCodes.Status401Unauthorized; return Task.CompletedTask; };
