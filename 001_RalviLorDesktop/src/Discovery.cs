@@ -37,9 +37,9 @@ public static class Discovery
             var answer = receive.Result;
             var parts = Encoding.UTF8.GetString(answer.Buffer).Split(new[] { '|' }, 3);
             if (parts.Length != 3 || parts[0] != "RALVILOR" || !int.TryParse(parts[1], out var port)) continue;
-            var url = $"http://{answer.RemoteEndPoint.Address}:{port}";
-            if (found.TrueForAll(f => f.Url != url))
-                found.Add(new Found(url, parts[2], $"{answer.RemoteEndPoint.Address}:{port}"));
+            var server = $"{answer.RemoteEndPoint.Address}:{port}";
+            if (found.TrueForAll(f => f.Address != server))
+                found.Add(new Found("http://" + server, parts[2], server));
         }
         return found;
     }
