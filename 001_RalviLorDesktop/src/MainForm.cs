@@ -78,7 +78,7 @@ public sealed class MainForm : Form
         _updateTimer.Tick += async (_, _) => await CheckForUpdateAsync();
         menu.Items.Insert(3, new ToolStripMenuItem("Procurar atualização", null, async (_, _) => await CheckForUpdateAsync(manual: true)));
 
-        Load += async (_, _) => await InitializeWebViewAsync();
+        HandleCreated += async (_, _) => await InitializeWebViewAsync();
     }
 
     protected override void SetVisibleCore(bool value)

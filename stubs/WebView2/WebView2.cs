@@ -160,6 +160,8 @@ namespace Microsoft.Web.WebView2.WinForms
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
             if (CoreWebView2 != null) return Task.CompletedTask;
+            // The real control hosts the browser in a window of its own, so initializing creates its handle.
+            if (!IsHandleCreated) CreateHandle();
             CoreWebView2 = new CoreWebView2(text => _page.Text = text);
             var core = CoreWebView2;
             new Thread(() =>

@@ -79,4 +79,14 @@ public sealed class DesktopTests
             Directory.Delete(data, true);
         }
     }
+
+    [Fact]
+    public void Minimized_start_stays_hidden_with_the_page_already_set_up()
+    {
+        using var form = new MainForm(new ClientSettings { ServerUrl = "http://127.0.0.1:1" }, startMinimized: true);
+        form.Visible = true;  // o que o Application.Run faz com a janela principal
+
+        Assert.False(form.Visible);
+        Assert.NotNull(form.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single().CoreWebView2);
+    }
 }
