@@ -97,9 +97,9 @@ public sealed class RuleTests
         using (var c = db.Open())
             Assert.Equal(["nova"], c.Query<string>("SELECT body FROM messages"));
 
-        await maintenance.RunDueAsync(new DateTime(2026, 12, 13, 1, 0, 0));
+        await maintenance.RunDueAsync(DateTime.Today.AddHours(1));
         Assert.Empty(maintenance.ListBackups());
-        var atTwo = new DateTime(2026, 12, 13, 2, 30, 0);
+        var atTwo = DateTime.Today.AddHours(2.5); // the backup's name takes the real date
         db.SetSetting("backup_enabled", "0");
         await maintenance.RunDueAsync(atTwo);
         Assert.Empty(maintenance.ListBackups());
