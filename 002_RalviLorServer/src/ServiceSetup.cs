@@ -174,7 +174,9 @@ public static class ServiceSetup
         else if (!ChangeServiceConfig(service, ServiceNoChange, ServiceAutoStart, ServiceNoChange,
                      binaryPath, null, IntPtr.Zero, null, null, null, "RalviLor Servidor"))
         {
-            throw new Win32Exception();
+            var error = new Win32Exception();  // lido antes de fechar, que troca o último erro
+            CloseServiceHandle(service);
+            throw error;
         }
 
         using var handle = Open(service);

@@ -17,7 +17,7 @@ public sealed class HubTests(ServerFixture server)
         bool From(JsonElement e, long userId) => e.GetProperty("userId").GetInt64() == userId;
         bool Is(JsonElement e, long id) => e.GetProperty("id").GetInt64() == id;
 
-        var miaLive = await mia.Hub("presence", "delivered", "message");
+        var miaLive = await mia.Hub("presence", "delivered", "message", "read");
         var noeLive = await noe.Hub("message");
         await noeLive.Next("message", m => Is(m, offline));
         var online = await miaLive.Next("presence", e => From(e, noe.Id));
@@ -35,9 +35,10 @@ public sealed class HubTests(ServerFixture server)
         var live = (await mia.Post(url, new { body = "agora ao vivo" })).GetProperty("id").GetInt64();
         await noeLive.Next("message", m => Is(m, live));
         await miaLive.Next("message", m => Is(m, live));
-        await noe.Post($"/api/conversations/{chat}/read", new { messageId = live });
+        await noe.Post($"/api/conversations/{chat}/read", new { messageId = live + 1000 });
         delivered = await miaLive.Next("delivered", e => e.GetProperty("messageId").GetInt64() == live);
         Assert.Equal(chat, delivered.GetProperty("conversationId").GetInt64());
+        Assert.Equal(live, (await miaLive.Next("read", e => From(e, noe.Id))).GetProperty("messageId").GetInt64()); // the mark stops at the last message
 
         await noeLive.Connection.DisposeAsync();
         var gone = await miaLive.Next("presence", e => From(e, noe.Id));

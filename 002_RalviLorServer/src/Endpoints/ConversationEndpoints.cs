@@ -352,9 +352,9 @@ public static class ConversationEndpoints
                     """, new { id, me, messageId = req.MessageId });
 
                 // Other members are told only when the mark actually moved, so repeated or older
-                // reads send no event.
+                // reads send no event; they get the stored mark, not the requested id.
                 if (advanced > 0)
-                    await notifier.ToUsers(store.MemberIds(c, id), "read", new { conversationId = id, userId = me, messageId = req.MessageId });
+                    await notifier.ToUsers(store.MemberIds(c, id), "read", new { conversationId = id, userId = me, messageId = store.GetMembership(c, id, me)!.LastRead });
 
                 // Confirmações de entrega pendentes até essa mensagem.
                 var pending = c.Query<long>(

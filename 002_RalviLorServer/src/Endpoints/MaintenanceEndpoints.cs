@@ -15,7 +15,7 @@ namespace RalviLor.Server.Endpoints;
 public static class MaintenanceEndpoints
 {
     /// <summary>Hash do instalador — recalculado só quando o arquivo muda.</summary>
-    private static (string Key, string Hash)? _setupHash;
+    private static Tuple<string, string>? _setupHash;
 
     public static void MapUpdateEndpoints(this WebApplication app)
     {
@@ -139,12 +139,13 @@ public static class MaintenanceEndpoints
         var key = $"{file.Length}:{file.LastWriteTimeUtc.Ticks}";
         // The cache key is file length plus last-write ticks, so replacing the installer
         // recalculates the hash, while a file swapped with identical size and timestamp keeps the
-        // old hash. The tuple is read and written as one field without a lock; concurrent misses
-        // just hash twice.
+        // old hash. The pair is one immutable object, read and written as one reference without a
+        // lock, so a request never sees the key of one file with the hash of another; concurrent
+        // misses just hash twice.
         if (_setupHash is var (cacheKey, cacheHash) && cacheKey == key) return cacheHash;
         using var stream = file.OpenRead();
         var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
-        _setupHash = (key, hash);
+        _setupHash = Tuple.Create(key, hash);
         return hash;
     }
 
