@@ -150,7 +150,7 @@ public sealed class MainForm : Form
         };
         core.NavigationStarting += (_, e) =>
         {
-            if (!e.Uri.StartsWith(_settings.ServerUrl, StringComparison.OrdinalIgnoreCase)
+            if (!IsServer(e.Uri)
                 && !e.Uri.StartsWith("data:")
                 && !e.Uri.StartsWith("about:"))
             {
@@ -160,7 +160,8 @@ public sealed class MainForm : Form
         };
         core.NavigationCompleted += (_, e) =>
         {
-            if (e.IsSuccess) return;
+            // Um link de fora cancelado acima também termina assim, sem sucesso: não é falta de conexão.
+            if (e.IsSuccess || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             ShowOffline();
             _retry.Start();
         };
@@ -264,11 +265,15 @@ public sealed class MainForm : Form
     {
         // Só o endereço configurado recebe permissões, e apenas as listadas abaixo;
         // todo o resto é negado.
-        var trusted = e.Uri.StartsWith(_settings.ServerUrl, StringComparison.OrdinalIgnoreCase);
+        var trusted = IsServer(e.Uri);
         var mediaOrNotification = e.PermissionKind is CoreWebView2PermissionKind.Camera or CoreWebView2PermissionKind.Microphone or CoreWebView2PermissionKind.Notifications or CoreWebView2PermissionKind.ClipboardRead or CoreWebView2PermissionKind.MultipleAutomaticDownloads or CoreWebView2PermissionKind.Autoplay;
         e.State = trusted && mediaOrNotification ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
         e.SavesInProfile = trusted && mediaOrNotification;
     }
+
+    /// <summary>Mesma origem (esquema, host e porta) do servidor configurado.</summary>
+    private bool IsServer(string uri) => Uri.TryCreate(uri, UriKind.Absolute, out var parsed)
+        && string.Equals(parsed.GetLeftPart(UriPartial.Authority), new Uri(_settings.ServerUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase);
 
     private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {

@@ -64,9 +64,12 @@ namespace Microsoft.Web.WebView2.Core
         public bool Cancel { get; set; }
     }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; set; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -103,7 +106,12 @@ namespace Microsoft.Web.WebView2.Core
         {
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            // As in the real control, a navigation cancelled when starting still completes, unsuccessfully.
+            if (starting.Cancel)
+            {
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+                return;
+            }
             var success = false;
             try
             {

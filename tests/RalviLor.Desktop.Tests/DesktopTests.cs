@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.Web.WebView2.Core;
 using RalviLor.Desktop;
 
 namespace RalviLor.Desktop.Tests;
@@ -88,5 +90,48 @@ public sealed class DesktopTests
 
         Assert.False(form.Visible);
         Assert.NotNull(form.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single().CoreWebView2);
+    }
+
+    /// <summary>Raises an event of the WebView2 as the page or the control itself does.</summary>
+    private static void Raise(CoreWebView2 core, string name, EventArgs e)
+        => ((Delegate)typeof(CoreWebView2).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(core)!).DynamicInvoke(core, e);
+
+    [Fact]
+    public void Only_the_server_origin_gets_camera_and_microphone()
+    {
+        using var form = new MainForm(new ClientSettings { ServerUrl = "http://127.0.0.1:5080" }, startMinimized: true);
+        form.Visible = true;
+        var core = form.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single().CoreWebView2;
+
+        foreach (var (uri, allowed) in new[] { ("http://127.0.0.1:5080/", true), ("http://127.0.0.1:50800/", false) })
+        {
+            var request = new CoreWebView2PermissionRequestedEventArgs { Uri = uri, PermissionKind = CoreWebView2PermissionKind.Camera };
+            Raise(core, "PermissionRequested", request);
+            Assert.Equal((allowed ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny, allowed), (request.State, request.SavesInProfile));
+        }
+    }
+
+    [Fact]
+    public void An_outside_link_cancelled_by_the_app_leaves_the_chat_on_screen()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = server.GetContextAsync().ContinueWith(t =>
+        {
+            using var response = t.Result.Response;
+            var page = Encoding.UTF8.GetBytes("<h1>Conversas</h1>");
+            response.OutputStream.Write(page, 0, page.Length);
+        });
+        using var form = new MainForm(new ClientSettings { ServerUrl = $"http://127.0.0.1:{port}" }, startMinimized: true);
+        form.Visible = true;
+        var web = form.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single();
+
+        // O que o WebView2 informa depois que o NavigationStarting do app cancela um link de fora.
+        Raise(web.CoreWebView2, "NavigationCompleted", new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
+        Assert.DoesNotContain("Sem conexão", web.Controls[0].Text);
     }
 }
