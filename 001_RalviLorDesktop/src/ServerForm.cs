@@ -123,7 +123,7 @@ public sealed class ServerForm : Form
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
             return null;
         var authority = text.Substring(text.IndexOf("://", StringComparison.Ordinal) + 3).Split('/')[0];
-        var port = authority.Contains(':') ? uri.Port : 5080;
+        var port = authority.LastIndexOf(':') > authority.LastIndexOf(']') ? uri.Port : 5080;  // os ':' de um IPv6 ficam dentro dos colchetes
         return $"{uri.Scheme}://{uri.Host}:{port}";
     }
 }
