@@ -1,39 +1,4 @@
-using System.Security.Claims;
-using Dapper;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.Data.Sqlite;
-using RalviLor.Server;
-
 namespace RalviLor.Server.Endpoints;
-
-public sealed record RegisterRequest(string Username, string DisplayName,
-    string Password, string Department);
-public sealed record ForgotRequest(string Username, string Machine);
-public sealed record ResetRequest(string Username, string RequestCode,
-    string MasterCode, string Password);
-public sealed record MasterCodeRequest(string Username, string RequestCode);
-public sealed record SetupRequest(string Username, string DisplayName, string Password, string CompanyName);
-public sealed record LoginRequest(string Username, string Password);
-public sealed record ProfileRequest(string DisplayName, string? StatusText);
-public sealed record PresenceRequest(string Presence);
-public sealed record ChangePasswordRequest(string Current, string Password);
-
-/// <summary>Sesiones vivas por conexion SignalR (telemetria).</summary>
-public sealed class Sessions
-{
-    public sealed record Info(long UserId, string ConnectionId, string Ip,
-        string Machine, string WindowsUser, string Client, string Since);
-
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Info> _byConnection = new();
-
-    public void Set(Info info) => _byConnection[info.ConnectionId] = info;
-    public void Remove(string connectionId) => _byConnection.TryRemove(connectionId, out _);
-    public IEnumerable<Info> ForUser(long userId) =>
-        _byConnection.Values.Where(s => s.UserId == userId).OrderBy(s => s.Since);
-    public IEnumerable<Info> All => _byConnection.Values;
-}
 
 /// <summary>Master code diario: HMAC-SHA256(secreto, usuario|codigo|AAAAMMDD)
 /// en 8 digitos (NNNN-NNNN). El servidor lo calcula y el admin se lo dicta.</summary>
