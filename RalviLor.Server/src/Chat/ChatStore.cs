@@ -158,7 +158,7 @@ ORDER BY m.id DESC LIMIT 50", new { userId, pattern }));
     /// <summary>
     /// Insert a message, advance the conversation's last_message_id and create deliveries for all
     /// other members (not for system messages). Signals the dispatcher so pushes go out.
-    /// A repeated clientId returns the existing message id (safe to retry after a lost mhv).
+    /// A repeated clientId returns the existing message id (safe to retry after a lost connection).
     /// </summary>
     public long InsertMessage(SqliteConnection c, long conversationId, long senderId, string kind,
         string? body, long? fileId = null, int priority = 0, string? clientId = null, long? replyToId = null)
@@ -377,9 +377,7 @@ WHERE m.conversation_id = @conversationId AND (@onlyMessageId IS NULL OR m.id = 
         {
             try
             {
-                var storedName = file.StoredName;
-                var path = Path.Combine(options.FilesDirectory, storedName);
-                File.Delete(path);
+                File.Delete(Path.Combine(options.FilesDirectory, file.StoredName));
             }
             catch (IOException)
             {

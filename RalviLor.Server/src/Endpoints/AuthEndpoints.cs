@@ -28,7 +28,7 @@ public static class AuthEndpoints
         // Se o nome, papel ou permissão mudaram, refaz o cookie discretamente.
         if (user.DisplayName != ctx.Principal!.FindFirstValue(ClaimTypes.GivenName) ||
             user.Role != ctx.Principal!.FindFirstValue(ClaimTypes.Role) ||
-            (((user.CanBroadcast == 1 || user.Role == "admin") ? "1" : "0")) != ctx.Principal!.FindFirstValue("broadcast"))
+            (user.CanBroadcast == 1 || user.Role == "admin" ? "1" : "0") != ctx.Principal!.FindFirstValue("broadcast"))
         {
             ctx.ReplacePrincipal(user.ToPrincipal());
             // The cookie is reissued with the new claims, so the client sees the change without
