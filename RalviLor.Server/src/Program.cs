@@ -60,7 +60,7 @@ app.MapAuthEndpoints();
 app.MapWindowsLogin();
 app.MapAccountEndpoints();
 app.MapAdminEndpoints();
-app.MapUpdateEndpoints();
+app.MapMaintenanceEndpoints();
 app.MapConversationEndpoints();
 app.MapHub<ChatHub>("/hubs/chat");
 

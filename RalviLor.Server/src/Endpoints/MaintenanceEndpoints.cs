@@ -17,7 +17,7 @@ public static class MaintenanceEndpoints
     /// <summary>Hash do instalador — recalculado só quando o arquivo muda.</summary>
     private static Tuple<string, string>? _setupHash;
 
-    public static void MapUpdateEndpoints(this WebApplication app)
+    public static void MapMaintenanceEndpoints(this WebApplication app)
     {
         // Clients compare setupHash with their installer; hasSetup and setupHash can disagree if
         // the file changes between the two calls.
