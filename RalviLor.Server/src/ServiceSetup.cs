@@ -165,21 +165,19 @@ public static class ServiceSetup
         // If the service already exists it is reconfigured instead of recreated, so running
         // --install again updates the path and the start mode without failing.
         var service = OpenService(scm.Handle, ServiceName, ServiceAllAccess);
-        if (service == IntPtr.Zero)
+        var exists = service != IntPtr.Zero;
+        if (!exists)
         {
             service = CreateService(scm.Handle, ServiceName, "RalviLor Servidor",
                 ServiceAllAccess, ServiceWin32OwnProcess, ServiceAutoStart, ServiceErrorNormal,
                 binaryPath, null, IntPtr.Zero, null, null, null);
         }
-        else if (!ChangeServiceConfig(service, ServiceNoChange, ServiceAutoStart, ServiceNoChange,
-                     binaryPath, null, IntPtr.Zero, null, null, null, "RalviLor Servidor"))
-        {
-            var error = new Win32Exception();  // lido antes de fechar, que troca o último erro
-            CloseServiceHandle(service);
-            throw error;
-        }
 
+        // O handle fica no ScHandle antes de reconfigurar: uma falha o fecha ao sair, depois de o erro ser lido.
         using var handle = Open(service);
+        if (exists && !ChangeServiceConfig(handle.Handle, ServiceNoChange, ServiceAutoStart, ServiceNoChange,
+                binaryPath, null, IntPtr.Zero, null, null, null, "RalviLor Servidor"))
+            throw new Win32Exception();
 
         var description = new ServiceDescription { Description = "Servidor de chat interno RalviLor (rede local, banco SQLite)." };
         // The return value is ignored: a missing description does not stop the installation.
