@@ -96,7 +96,7 @@ public sealed class MainForm : Form
 
     private async Task InitializeWebViewAsync()
     {
-        var origin = new Uri(_settings.ServerUrl).GetLeftPart(UriPartial.Authority);
+        var origin = ServerOrigin;
         var options = new CoreWebView2EnvironmentOptions
         {
             // O endereço é configurado pelo usuário (geralmente HTTP em IP interno);
@@ -273,7 +273,10 @@ public sealed class MainForm : Form
 
     /// <summary>Mesma origem (esquema, host e porta) do servidor configurado.</summary>
     private bool IsServer(string uri) => Uri.TryCreate(uri, UriKind.Absolute, out var parsed)
-        && string.Equals(parsed.GetLeftPart(UriPartial.Authority), new Uri(_settings.ServerUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase);
+        && string.Equals(parsed.GetLeftPart(UriPartial.Authority), ServerOrigin, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Esquema, host e porta do servidor configurado.</summary>
+    private string ServerOrigin => new Uri(_settings.ServerUrl).GetLeftPart(UriPartial.Authority);
 
     private void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
